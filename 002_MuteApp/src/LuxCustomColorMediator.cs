@@ -2,7 +2,6 @@ using System.Windows.Media;
 
 namespace MuteApp
 {
-    delegate void LuxCustomColorMediatorColorEventHandler(Color selectedColor, bool isActive);
     internal static class LuxCustomColorMediator
     {
         //

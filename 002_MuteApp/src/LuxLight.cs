@@ -2,12 +2,12 @@ using System;
 using System.Threading.Tasks;
 using System.Windows.Media;
 using LuxaforSharp;
+using Color = System.Windows.Media.Color;
 using MuteApp.forms;
 using MuteApp.lux;
 
 namespace MuteApp
 {
-    delegate void ColorEventHandler(Color selectedColor);
     internal static class LuxLight
     {
         //
@@ -51,7 +51,7 @@ namespace MuteApp
         // Internal light / brightness settings
         //
         static Color LastColor = Colors.Transparent;
-        static Color LastColorSolid = LuxSettings.DefaultSelectedColor;
+        static Color LastColorSolid = LuxSettings.SelectedColor;
         static double FBrightness = 0.5;
 
 

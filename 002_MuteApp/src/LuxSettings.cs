@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.Windows.Media;
-using LuxaforSharp;
 using Microsoft.Win32;
 using MuteApp.forms;
 using MuteApp.PluginContracts;

@@ -1,8 +1,5 @@
 using CrashReporterDotNET;
 using MuteApp.lux;
-using MuteApp.lux.sdk;
-using MuteApp.lux.sdk.colors;
-using MuteApp.lux.sdk.readers;
 using Newtonsoft.Json;
 using System;
 using System.Collections.ObjectModel;

@@ -5,28 +5,6 @@ using System.Windows.Interop;
 
 namespace MuteApp
 {
-    [StructLayout(LayoutKind.Sequential)]
-    public struct POINT
-    {
-        public int X;
-        public int Y;
-
-        public POINT(int x, int y)
-        {
-            X = x;
-            Y = y;
-        }
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
-    public struct RECT
-    {
-        public int Left;        // x position of upper-left corner
-        public int Top;         // y position of upper-left corner
-        public int Right;       // x position of lower-right corner
-        public int Bottom;      // y position of lower-right corner
-    }
-
     /// <summary>
     /// http://msdn.microsoft.com/en-us/library/windows/desktop/ms646302(v=vs.85).aspx
     /// </summary>

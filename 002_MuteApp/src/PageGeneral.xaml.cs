@@ -83,6 +83,8 @@ namespace MuteApp
             this.Plugins = new PluginsList();
             this.Plugins.LoadPlugins();
             this.Plugins.ActivePluginChanged += OnActivePluginChanged;
+            // The plug-in that was active last time becomes active again.
+            this.Plugins.ActivePlugin = this.Plugins.GetPluginByName(LuxSettings.LastActivePlugin);
         }
 
         private void SliderCustomBrightness_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)

@@ -59,6 +59,7 @@ namespace MuteApp
                     if (LuxControl.Instance.DeviceFound())
                     {
                         PluginSerialData data = new PluginSerialData();
+                        data.Serial = LuxControl.Instance.ConnectedDevices[0].SerialNumber;
                         data.IsBluetooth = LuxControl.Instance.HasBluetooth();
                         data.IsMuteButton = LuxControl.Instance.HasMute();
 

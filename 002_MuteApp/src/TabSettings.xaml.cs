@@ -7,9 +7,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using LuxaforSharp;
 using MuteApp.utils;
-using static LuxaforSharp.Led;
 using System.Windows.Interop;
 using NAudio.CoreAudioApi;
 

@@ -5,7 +5,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 
-namespace MuteApp.controls
+namespace MuteApp
 {
     /// <summary>
     /// Interaction logic for SelectableLight.xaml

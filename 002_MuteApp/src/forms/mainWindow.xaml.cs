@@ -1,5 +1,4 @@
 using MuteApp.lux;
-using MuteApp.plugins;
 using System;
 using System.ComponentModel;
 using System.Diagnostics;
@@ -27,6 +26,9 @@ namespace MuteApp.forms
         public MainWindow()
         {
             this.InitializeComponent();
+            // Created at once, so the tray icon is there even while the window starts hidden;
+            // efficiency mode stays off so the mute button and shortcuts keep their pace.
+            trayIcon.ForceCreate(false);
 
             if (LuxSettings.StartMinimized)
                 this.Visibility = Visibility.Hidden;
@@ -93,6 +95,7 @@ namespace MuteApp.forms
 
             if (LuxControl.Instance.DeviceFound() == true)
             {
+                labelDeviceId.Content = LuxControl.Instance.ConnectedDevices[0].SerialNumber.ToString();
                 // With exactly one device, Bluetooth wins over the mute button; three devices show
                 // "3 Devices connected".
                 if (LuxControl.Instance.HasBluetooth() && LuxControl.Instance.ConnectedDevices.Count == 1)
@@ -194,6 +197,16 @@ namespace MuteApp.forms
                 ViewerSettings.Visibility = Visibility.Collapsed;
                 ViewerHelp.Visibility = Visibility.Visible;
             }
+        }
+
+        private async void btnSubscribe_Click(object sender, RoutedEventArgs e)
+        {
+            var result = await LuxWebApi.SubscribeEmail(txtSubscribeEmail.Text);
+            // An empty box gives (false, ""), which leaves the line as it is.
+            if (result.Item1)
+                labelSubscribe.Text = "Thank you for subscribing.";
+            else if (result.Item2 != "")
+                labelSubscribe.Text = result.Item2;
         }
 
         private void Hyperlink_RequestNavigate(object sender, System.Windows.Navigation.RequestNavigateEventArgs e)

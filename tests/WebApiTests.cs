@@ -1,0 +1,39 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using MuteApp;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace MuteApp.Tests
+{
+    public class WebApiTests
+    {
+        private static string[] Keys(JToken token)
+        {
+            return ((JObject)token).Properties().Select(property => property.Name).ToArray();
+        }
+
+        [Fact]
+        public void WebhookPayloadsUseCamelCaseKeys()
+        {
+            var webhookList = new List<JsonWebhookData> { new JsonWebhookData { CallerId = "desk", Timestamp = DateTime.UtcNow, Muted = true } };
+            var posted = JArray.Parse(JsonConvert.SerializeObject(webhookList));
+            Assert.Equal(new[] { "callerId", "timestamp", "muted" }, Keys(posted[0]));
+            Assert.True((bool)posted[0]["muted"]);
+
+            var zapier = JObject.Parse(JsonConvert.SerializeObject(new ZapierData { Timestamp = DateTime.UtcNow, Muted = false }));
+            Assert.Equal(new[] { "timestamp", "muted" }, Keys(zapier));
+        }
+
+        [Fact]
+        public void EmptyEmailIsRejectedWithoutAMessage()
+        {
+            var result = LuxWebApi.SubscribeEmail("").Result;
+
+            Assert.False(result.Item1);
+            Assert.Equal("", result.Item2);
+        }
+    }
+}
