@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using MuteApp;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -28,9 +29,9 @@ namespace MuteApp.Tests
         }
 
         [Fact]
-        public void EmptyEmailIsRejectedWithoutAMessage()
+        public async Task EmptyEmailIsRejectedWithoutAMessage()
         {
-            var result = LuxWebApi.SubscribeEmail("").Result;
+            var result = await LuxWebApi.SubscribeEmail("");
 
             Assert.False(result.Item1);
             Assert.Equal("", result.Item2);
