@@ -31,7 +31,7 @@ namespace MuteApp
                 Register();
         }
 
-        public bool Register()
+        private bool Register()
         {
             int virtualKey = KeyInterop.VirtualKeyFromKey(_gesture.Key);
             // ModifierKeys and KeyModifier share the Alt, Ctrl, Shift and Win bits.
