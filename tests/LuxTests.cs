@@ -1,4 +1,9 @@
 using System;
+using System.Collections.Generic;
+using System.Reflection;
+using UsageTest.lux;
+using UsbHid;
+using UsbHid.USB.Classes;
 using Xunit;
 
 namespace MuteApp.Tests
@@ -14,6 +19,100 @@ namespace MuteApp.Tests
             return (bool)LuxControlType.GetMethod(method).Invoke(control, null);
         }
 
+        private static object Control
+        {
+            get { return LuxControlType.GetProperty("Instance").GetValue(null); }
+        }
+
+        private static IList<CombinedDevice> List(string name)
+        {
+            return (IList<CombinedDevice>)LuxControlType.GetField(name).GetValue(Control);
+        }
+
+        // Hands a report to the handler as the HID reader does.
+        private static void Receive(UsbHidDevice sender, params byte[] report)
+        {
+            LuxControlType.GetMethod("OnDeviceDataReceived", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(Control, new object[] { sender, new EventArgs<byte[]>(report) });
+        }
+
+        private static CombinedDevice Pending()
+        {
+            var device = new CombinedDevice(new UsbHidDevice(1240, 62322, "test"), null);
+            List("PendingDevices").Add(device);
+            return device;
+        }
+
+        [Fact]
+        public void SerialReportsSortPendingLights()
+        {
+            var changes = 0;
+            Action changed = () => changes++;
+            var deviceChanged = LuxControlType.GetEvent("DeviceChanged");
+            deviceChanged.AddEventHandler(Control, changed);
+            var button = Pending();
+            var bluetooth = Pending();
+            var other = Pending();
+            try
+            {
+                Receive(button.HidDevice, 0, 0x80, 30, 0, 0, 0, 0);
+                Assert.Contains(button, List("PendingDevices"));
+
+                Receive(button.HidDevice, 0, 0x80, 30, 0, 0, 0, 0, 1, 2);
+                Assert.Contains(button, List("ConnectedDevices"));
+                Assert.Equal(258UL, button.SerialNumber);
+                Assert.Equal(Types.Mute, button.Type);
+                Assert.True(Ask(Control, "HasMute"));
+                Assert.Equal(1, changes);
+
+                Receive(bluetooth.HidDevice, 0, 0x80, 10, 0, 0, 0, 0, 1, 2);
+                Receive(other.HidDevice, 0, 0x80, 31, 1, 2, 0, 0, 0, 0);
+                Assert.Equal(new[] { bluetooth, other }, List("DeniedDevices"));
+                Assert.Equal(258UL, bluetooth.SerialNumber);
+                Assert.Equal(Types.Bluetooth, bluetooth.Type);
+                Assert.Equal(258UL, other.SerialNumber);
+                Assert.Equal(Types.Mute, other.Type);
+                Assert.Equal(1, changes);
+                Assert.Empty(List("PendingDevices"));
+            }
+            finally
+            {
+                deviceChanged.RemoveEventHandler(Control, changed);
+                foreach (var name in new[] { "PendingDevices", "ConnectedDevices", "DeniedDevices" })
+                    List(name).Clear();
+            }
+        }
+
+        [Fact]
+        public void MuteReportsCacheTheButtonState()
+        {
+            var reads = 0;
+            Action read = () => reads++;
+            var muteRead = LuxControlType.GetEvent("MuteRead");
+            muteRead.AddEventHandler(Control, read);
+            var cached = LuxControlType.GetField("_currentIsDownMuteButton", BindingFlags.NonPublic | BindingFlags.Instance);
+            var found = cached.GetValue(Control);
+            var sender = new UsbHidDevice(1240, 62322, "test");
+            try
+            {
+                Receive(sender, 0, 0x83, 1, 0, 0, 0, 0, 0, 0);
+                Assert.True(Ask(Control, "GetCachedMuteButtonDown"));
+                Assert.Equal(1, reads);
+
+                Receive(sender, 0, 0x83, 2, 0, 0, 0, 0, 0);
+                Assert.True(Ask(Control, "GetCachedMuteButtonDown"));
+
+                Receive(sender, 0, 0x83, 2, 0, 0, 0, 0, 0, 0);
+                Assert.False(Ask(Control, "GetCachedMuteButtonDown"));
+                Assert.Equal(2, reads);
+            }
+            finally
+            {
+                muteRead.RemoveEventHandler(Control, read);
+                cached.SetValue(Control, found);
+            }
+        }
+
         [Fact]
         public void PatternsAreFoundById()
         {
@@ -26,7 +125,7 @@ namespace MuteApp.Tests
         [Fact]
         public void NoDeviceAttachedAfterScan()
         {
-            var control = LuxControlType.GetProperty("Instance").GetValue(null);
+            var control = Control;
             LuxControlType.GetMethod("Scan").Invoke(control, null);
 
             Assert.False(Ask(control, "DeviceFound"));

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 
@@ -18,6 +19,12 @@ namespace MuteApp
 
         [JsonProperty(NamingStrategyType = typeof(CamelCaseNamingStrategy))]
         public bool Muted {get; set;}
+
+        /// <summary>
+        /// The active plugin's "Extra Webhook Data", left out when it has sent none.
+        /// </summary>
+        [JsonProperty(NullValueHandling = NullValueHandling.Ignore, NamingStrategyType = typeof(CamelCaseNamingStrategy))]
+        public Dictionary<string, string> ExtraData { get; set; }
     }
 
     /// <summary>

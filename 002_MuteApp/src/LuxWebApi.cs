@@ -100,7 +100,9 @@ namespace MuteApp
             {
                 CallerId = LuxSettings.OutgoingWebhookCallerId,
                 Timestamp = DateTime.UtcNow,
-                Muted = muted
+                Muted = muted,
+                // The main window is not set yet for the first call, made while it is built.
+                ExtraData = App.mainForm?.Plugins.ExtraWebhookParams
             };
 
             // Unlike the automation hooks, every change is kept here. Queued changes are sent
