@@ -1,6 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
+using System.Threading.Tasks;
+using HidSharp;
+using LuxaforSharp;
+using Device = LuxaforSharp.Device;
 using UsageTest.lux;
 using UsbHid;
 using UsbHid.USB.Classes;
@@ -110,6 +115,66 @@ namespace MuteApp.Tests
             {
                 muteRead.RemoveEventHandler(Control, read);
                 cached.SetValue(Control, found);
+            }
+        }
+
+        // A light that keeps each output report it is sent; Written runs after every write.
+        private class TestHidDevice : HidDevice
+        {
+            public readonly List<byte[]> Reports = new List<byte[]>();
+            public Action Written;
+
+            public override string DevicePath => "test";
+            public override int VendorID => 1240;
+            public override int ProductID => 62322;
+            public override int ReleaseNumberBcd => 0;
+            public override string GetFileSystemName() => DevicePath;
+            public override int GetMaxFeatureReportLength() => 0;
+            public override int GetMaxInputReportLength() => 0;
+            public override int GetMaxOutputReportLength() => 9;
+            protected override DeviceStream OpenDeviceDirectly(OpenConfiguration openConfig) => new TestHidStream(this);
+        }
+
+        private class TestHidStream : HidStream
+        {
+            private readonly TestHidDevice _light;
+
+            public TestHidStream(TestHidDevice light) : base(light)
+            {
+                _light = light;
+            }
+
+            public override int ReadTimeout { get; set; }
+            public override int WriteTimeout { get; set; }
+            public override void GetFeature(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+            public override void SetFeature(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+            public override int Read(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+
+            public override void Write(byte[] buffer, int offset, int count)
+            {
+                _light.Reports.Add(buffer.Skip(offset).Take(count).ToArray());
+                _light.Written?.Invoke();
+            }
+        }
+
+        [Fact]
+        public void PatternsPlayOnWhileALightIsPluggedIn()
+        {
+            var first = new TestHidDevice();
+            var plugged = new CombinedDevice(new UsbHidDevice(1240, 62322, "plugged"), new Device(new TestHidDevice()));
+            // The serial report that connects a light arrives while the pattern is being sent.
+            first.Written = () => List("ConnectedDevices").Add(plugged);
+            List("ConnectedDevices").Add(new CombinedDevice(new UsbHidDevice(1240, 62322, "test"), new Device(first)));
+            try
+            {
+                var played = (Task<bool>)LuxControlType.GetMethod("PlayPatternTask").Invoke(Control, new object[] { PatternType.Police, (byte)1 });
+
+                Assert.True(played.Result);
+                Assert.Single(first.Reports);
+            }
+            finally
+            {
+                List("ConnectedDevices").Clear();
             }
         }
 

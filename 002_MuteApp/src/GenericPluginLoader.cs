@@ -56,11 +56,16 @@ namespace MuteApp
             ICollection<Assembly> assemblies = new List<Assembly>(dllFileNames.Length);
             foreach (string dllFileName in dllFileNames)
             {
-                // Throws on any .dll in the folder that is not a managed assembly, which aborts
-                // loading every plugin.
-                AssemblyName an = AssemblyName.GetAssemblyName(dllFileName);
-                Assembly assembly = Assembly.Load(an);
-                assemblies.Add(assembly);
+                // A .dll in the folder that is not a managed assembly, or cannot be loaded, is
+                // skipped, so the other plugins still load.
+                try
+                {
+                    AssemblyName an = AssemblyName.GetAssemblyName(dllFileName);
+                    Assembly assembly = Assembly.Load(an);
+                    assemblies.Add(assembly);
+                }
+                catch (BadImageFormatException) { }
+                catch (FileLoadException) { }
             }
 
             Type interfaceType = typeof(T);
@@ -70,14 +75,22 @@ namespace MuteApp
                 if (assembly != null)
                 {
                     // GetTypes throws ReflectionTypeLoadException if a dependency of the assembly
-                    // cannot be resolved.
-                    Type[] types = assembly.GetTypes();
+                    // cannot be resolved; that assembly is skipped.
+                    Type[] types;
+                    try
+                    {
+                        types = assembly.GetTypes();
+                    }
+                    catch (ReflectionTypeLoadException)
+                    {
+                        continue;
+                    }
 
                     foreach (Type type in types)
                     {
-                        // Matches the interface by full name, so a type built against a different
-                        // copy of the same interface still qualifies.
-                        if (!type.IsInterface && !type.IsAbstract && null != type.GetInterface(interfaceType.FullName))
+                        // Only types that implement this very interface qualify; one built against a
+                        // different copy of it could not be cast and is passed over.
+                        if (!type.IsInterface && !type.IsAbstract && interfaceType.IsAssignableFrom(type))
                         {
                             pluginTypes.Add(type);
                         }

@@ -229,9 +229,9 @@ namespace MuteApp
                             c = BrightenColor(Colors.Red);
                             byte bright = c.R;
                             // Blink speed goes up as brightness goes down; for red scaled to R
-                            // 128, speed is 25500 / 256 = 99.
+                            // 128, speed is 25500 / 256 = 99. Below R 50 it stays at 255.
                             if (bright > 0)
-                                speed = (byte)(25500 / (bright * 2));
+                                speed = (byte)Math.Min(255, 25500 / (bright * 2));
 
                             // Forcing full red, then waiting 50 ms, gives the device time to take
                             // the color before the blink starts.

@@ -195,8 +195,8 @@ namespace MuteApp
         }
 
         /// <summary>
-        /// Writes every cached value, not just the one that changed. If a setter runs before any
-        /// getter, unloaded fields are written as their defaults (Loaded is still false).
+        /// Writes every cached value, not just the one that changed. Each setter loads the cache
+        /// first, so values not yet read are written back as stored, not as defaults.
         /// </summary>
         private static void SaveSettings()
         {
@@ -376,7 +376,7 @@ namespace MuteApp
 
         /// <summary>
         /// Unlike the other properties, this reads and writes the Windows Run key directly rather
-        /// than the app key. The getter caches its answer on first read.
+        /// than the app key. The getter caches its answer on first read, and the setter updates it.
         /// </summary>
         public static bool StartWithWindows
         {
@@ -419,10 +419,9 @@ namespace MuteApp
                     else
                     {
                         // DeleteValue with false does not throw when the value is already absent.
-                        // This setter does not update FRunWithWindows, so the getter keeps
-                        // returning the value it first read.
                         rkRun.DeleteValue(VAL_NAME_WINDOWS_STARTUP_APP, false);
                     }
+                    FRunWithWindows = value;
                 }
             }
         }
@@ -436,6 +435,7 @@ namespace MuteApp
             }
             set
             {
+                CheckLoadSettings();
                 FStartMinimized = value;
                 SaveSettings();
             }
@@ -450,6 +450,7 @@ namespace MuteApp
             }
             set
             {
+                CheckLoadSettings();
                 FLightBrushMuted = value;
                 SaveSettings();
                 // The instance is null until that pane exists, so setting this before the UI is
@@ -468,6 +469,7 @@ namespace MuteApp
             }
             set
             {
+                CheckLoadSettings();
                 FLightBrushUnmuted = value;
                 SaveSettings();
                 if (PaneGeneralMute.Instance != null)
@@ -484,6 +486,7 @@ namespace MuteApp
             }
             set
             {
+                CheckLoadSettings();
                 FIsPushToTalkEnabled = value;
                 SaveSettings();
                 if (PaneGeneralMute.Instance != null)
@@ -500,6 +503,7 @@ namespace MuteApp
             }
             set
             {
+                CheckLoadSettings();
                 FSelectedAudioDevice = value;
                 SaveSettings();
                 if (PaneGeneralMute.Instance != null)
@@ -516,6 +520,7 @@ namespace MuteApp
             }
             set
             {
+                CheckLoadSettings();
                 FOutgoingWebhookCallerId = value;
                 SaveSettings();
             }
@@ -530,6 +535,7 @@ namespace MuteApp
             }
             set
             {
+                CheckLoadSettings();
                 FOutgoingWebhookUrl = value;
                 SaveSettings();
             }
@@ -544,6 +550,7 @@ namespace MuteApp
             }
             set
             {
+                CheckLoadSettings();
                 FLuxaforId = value;
                 SaveSettings();
             }
@@ -558,6 +565,7 @@ namespace MuteApp
             }
             set
             {
+                CheckLoadSettings();
                 FIsZapierEnabled = value;
                 SaveSettings();
                 if (PaneGeneralMute.Instance != null)
@@ -574,6 +582,7 @@ namespace MuteApp
             }
             set
             {
+                CheckLoadSettings();
                 FCustomColor = value;
                 SaveSettings();
             }
@@ -588,6 +597,7 @@ namespace MuteApp
             }
             set
             {
+                CheckLoadSettings();
                 FSelectedColor = value;
                 SaveSettings();
             }
@@ -602,6 +612,7 @@ namespace MuteApp
             }
             set
             {
+                CheckLoadSettings();
                 FBrightness = value;
                 SaveSettings();
             }
@@ -616,6 +627,7 @@ namespace MuteApp
             }
             set
             {
+                CheckLoadSettings();
                 FLastActivePlugin = value;
 
                 SaveSettings();

@@ -89,22 +89,22 @@ namespace MuteApp
                     }
                 }
             }
-            // Any earlier hot key is removed first. The placeholder texts and "" clear the
-            // shortcut and leave nothing registered.
+            // Any earlier hot key is removed before the new one is set. The placeholder texts and
+            // "" clear the shortcut and leave nothing registered.
             set
             {
-                UnregisterHotkeyAction();
-
                 if (value == HOTKEY_TEXT_TYPE || value == HOTKEY_TEXT_NONE || value == "")
                 {
+                    UnregisterHotkeyAction();
                     Shortcut = null;
                     return;
                 }
 
                 KeyGestureConverter conv = new KeyGestureConverter();
-                // ConvertFromInvariantString throws on text it cannot parse. At that point the old
-                // key has already been unregistered.
+                // ConvertFromInvariantString throws on text it cannot parse. That happens before the
+                // old key is unregistered, so the old shortcut stays set and working.
                 KeyGesture key = conv.ConvertFromInvariantString(value) as KeyGesture;
+                UnregisterHotkeyAction();
                 Shortcut = key;
 
                 RegisterHotkeyAction();
@@ -140,12 +140,11 @@ namespace MuteApp
         }
 
         /// <summary>
-        /// Only clears the gesture. A HotKey that is already registered stays until ShortcutText or
-        /// Enabled changes.
+        /// Clears the gesture through ShortcutText, which also unregisters the HotKey.
         /// </summary>
         private void ResetShortcut()
         {
-            this.Shortcut = null;
+            this.ShortcutText = HOTKEY_TEXT_NONE;
             this.NotifyPropertyChanged("ShortcutText");
         }
         #endregion

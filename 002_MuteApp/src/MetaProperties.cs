@@ -135,35 +135,35 @@ namespace MuteApp
             wb.Lock();
             try
             {
-                System.Drawing.Graphics
-                      g = System.Drawing.Graphics.FromImage(
-                              new System.Drawing.Bitmap(
+                // The GDI+ objects are disposed once drawn, so a redraw leaks no handles.
+                using (var bitmap = new System.Drawing.Bitmap(
                                   wb.PixelWidth, wb.PixelHeight, wb.BackBufferStride,
                                   System.Drawing.Imaging.PixelFormat.Format32bppPArgb,
-                                  wb.BackBuffer)
-                                  );
-
-                g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-                g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
-                g.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
-
-                if (filled)
+                                  wb.BackBuffer))
+                using (System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(bitmap))
                 {
-                    // w - 1 and h - 1 keep the anti-aliased edge inside the bitmap; for 16x16 the
-                    // ellipse spans 0..15.
-                    g.FillEllipse(
-                        new System.Drawing.SolidBrush(
-                            ColorUtilities.MediaColorToDrawingColor(col)
-                            ), 0, 0, w - 1, h - 1);
-                }
-                else
-                {
-                    // With a 2-pixel pen centred on the path, an ellipse at 1,1 of size w - 2
-                    // keeps the stroke within the bitmap.
-                    g.DrawEllipse(
-                        new System.Drawing.Pen(
-                            ColorUtilities.MediaColorToDrawingColor(col), 2.0f
-                            ), 1, 1, w - 2, h - 2);
+                    g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+                    g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
+                    g.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
+
+                    if (filled)
+                    {
+                        // w - 1 and h - 1 keep the anti-aliased edge inside the bitmap; for 16x16 the
+                        // ellipse spans 0..15.
+                        using (var brush = new System.Drawing.SolidBrush(
+                                ColorUtilities.MediaColorToDrawingColor(col)
+                                ))
+                            g.FillEllipse(brush, 0, 0, w - 1, h - 1);
+                    }
+                    else
+                    {
+                        // With a 2-pixel pen centred on the path, an ellipse at 1,1 of size w - 2
+                        // keeps the stroke within the bitmap.
+                        using (var pen = new System.Drawing.Pen(
+                                ColorUtilities.MediaColorToDrawingColor(col), 2.0f
+                                ))
+                            g.DrawEllipse(pen, 1, 1, w - 2, h - 2);
+                    }
                 }
 
                 // The whole bitmap is marked dirty so WPF re-renders every pixel GDI+ wrote.

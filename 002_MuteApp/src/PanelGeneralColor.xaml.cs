@@ -121,10 +121,12 @@ namespace MuteApp
                 ShowSelectedLight(ellipseCustom);
                 found = true;
             }
-            // No light matches the colour the device was set to, so nothing is shown selected.
+            // No light matches the colour the device was set to, so nothing is shown selected and
+            // none is active, and selecting the same light again shows it.
             if (!found && this.FActiveColorEllipse != null)
             {
                 ((SelectableLight)this.FActiveColorEllipse).Selected = false;
+                this.FActiveColorEllipse = null;
             }
         }
 
@@ -227,11 +229,13 @@ namespace MuteApp
                 try
                 {
                     // A user move is queued for the timer tick. A move made by
-                    // OnCustomColorChangedExternallyEvent for an inactive colour goes to the
-                    // mediator at once with false, without selecting the custom light.
+                    // OnCustomColorChangedExternallyEvent is not: for an active colour, which that
+                    // change has already sent, nothing is queued, and for an inactive colour it goes
+                    // to the mediator at once with false, without selecting the custom light.
                     if (!doNotSelectCustomColorBySlider)
                     {
-                        sliderDelayedColor = col;
+                        if (!disableSendingToDevice)
+                            sliderDelayedColor = col;
                     }
                     else
                     {

@@ -68,12 +68,11 @@ namespace MuteApp
                 }
                 else
                 {
-                    // RegisterShortcut stays subscribed on a rejected plugin, so it can still add
-                    // hotkeys.
                     plugin.LightChanged -= OnPluginLightChanged;;
                     plugin.PatternPlayed -= OnPluginPatternPlayed;
                     plugin.SpecialCommandExecuted -= OnPluginSpecialCommand;
                     plugin.SettingsChanged -= OnPluginSettingsChanged;
+                    plugin.RegisterShortcut -= OnPluginRegisterShortcut;
                 }
             }
         }
@@ -96,6 +95,19 @@ namespace MuteApp
 
         private void OnDeviceChanged()
         {
+            // Every listed plugin gets the device's capabilities, as LoadPlugins gives them to
+            // plugins loaded while a device is already attached.
+            if (LuxControl.Instance.DeviceFound())
+            {
+                PluginSerialData data = new PluginSerialData();
+                data.Serial = LuxControl.Instance.ConnectedDevices[0].SerialNumber;
+                data.IsBluetooth = LuxControl.Instance.HasBluetooth();
+                data.IsMuteButton = LuxControl.Instance.HasMute();
+
+                foreach (PluginViewItem plugin in this)
+                    plugin.Plugin.SerialChanged(data);
+            }
+
             if (this.ActivePlugin != null)
             {
                 if (LuxControl.Instance.DeviceFound())

@@ -116,6 +116,8 @@ namespace MuteApp
         private void AudioDeviceListUpdate(object sender, NotifyCollectionChangedEventArgs e)
         {
           ConstructDeviceLists();
+          // The rebuilt box shows the stored device again; one that is not attached stays unshown.
+          audioSelectBox.SelectedIndex = _audioDeviceIdList.IndexOf(LuxSettings.SelectedAudioDevice);
         }
 
         /// <summary>

@@ -59,11 +59,11 @@ namespace MuteApp
 
         private void Ellipse_MouseUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
-            // The Selected setter already raises WasSelected on a change. This extra call raises
-            // it again, so clicking an unselected light fires the event twice, and clicking a
-            // selected one fires it once.
+            // The Selected setter raises WasSelected on a change; the extra call is only for a
+            // light that was already selected, so every click fires the event once.
+            var wasSelected = FSelected;
             this.Selected = true;
-            this.SelectionChanged();
+            if (wasSelected) this.SelectionChanged();
         }
 
         private void SelectionChanged()
@@ -183,8 +183,9 @@ namespace MuteApp
             // the constructor.
             if (e.Key == Key.Space || e.Key == Key.Return)
             {
+                var wasSelected = FSelected;
                 this.Selected = true;
-                this.SelectionChanged();
+                if (wasSelected) this.SelectionChanged();
             }
 
         }

@@ -388,9 +388,9 @@ namespace MuteApp.forms
                     bool muteDown = LuxControl.Instance.GetCachedMuteButtonDown();
 
                     // Limit how fast toggling the light can be -- intended to prevent lightsaber effect
-                    // when the mute button is pressed and held
+                    // when the mute button is pressed and held: signals within 50 ms are ignored
                     long now = System.DateTime.Now.Ticks;
-                    if (now - this._lastSignalTicks < 50)
+                    if (now - this._lastSignalTicks < 50 * TimeSpan.TicksPerMillisecond)
                     {
                         return; // Ignore the signal
                     }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Media;
 using LuxaforSharp;
@@ -304,13 +305,14 @@ namespace MuteApp.lux
 
         /// <summary>
         /// Calls can overlap. Each call raises the counter for its own interval, so pattern-ended
-        /// events stay suppressed until the last interval has run out.
+        /// events stay suppressed until the last interval has run out. The counter changes
+        /// atomically, as the intervals end on other threads.
         /// </summary>
         public async Task IgnoreAllPatternEndedSignals(int milliseconds)
         {
-            _ignorePatternEndedSignalLvl++;
+            Interlocked.Increment(ref _ignorePatternEndedSignalLvl);
             await Task.Delay(milliseconds).ConfigureAwait(false);
-            _ignorePatternEndedSignalLvl--;
+            Interlocked.Decrement(ref _ignorePatternEndedSignalLvl);
         }
 
         public void SetColor(LedTarget target, Color color)
@@ -344,8 +346,9 @@ namespace MuteApp.lux
                 var luxColor = new LuxaforSharp.Color(color.R, color.G, color.B);
 
                 // The loop stops at the first light that fails and returns false, so later lights
-                // keep their old colour.
-                foreach (var cD in ConnectedDevices)
+                // keep their old colour. It runs over a copy of the list, which lights that come
+                // or go while it awaits may change.
+                foreach (var cD in ConnectedDevices.ToList())
                 {
                     if (! await cD.Device.SetColor(target, luxColor, fadeInTime).ConfigureAwait(false))
                         return false;
@@ -366,7 +369,7 @@ namespace MuteApp.lux
         {
             if (DeviceFound())
             {
-                foreach (var cD in ConnectedDevices)
+                foreach (var cD in ConnectedDevices.ToList())
                 {
                     if (!await cD.Device.CarryOutPattern(pattern, count))
                         return false;
@@ -389,7 +392,7 @@ namespace MuteApp.lux
             {
                 var luxColor = new LuxaforSharp.Color(color.R, color.G, color.B);
 
-                foreach (var cD in ConnectedDevices)
+                foreach (var cD in ConnectedDevices.ToList())
                 {
                     if (!await cD.Device.Wave(waveType, luxColor, speed, count))
                         return false;
@@ -412,7 +415,7 @@ namespace MuteApp.lux
             {
                 var luxColor = new LuxaforSharp.Color(color.R, color.G, color.B);
 
-                foreach (var cD in ConnectedDevices)
+                foreach (var cD in ConnectedDevices.ToList())
                 {
                     if (!await cD.Device.Blink(LedTarget.All, luxColor, speed, count))
                         return false;
@@ -441,7 +444,7 @@ namespace MuteApp.lux
                 // command is sent to each light.
                 await Task.Delay(50).ConfigureAwait(false);
 
-                foreach (var cD in ConnectedDevices)
+                foreach (var cD in ConnectedDevices.ToList())
                 {
                     if (!await cD.Device.SendProductivityAppCommand(enabled))
                         return false;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
@@ -48,6 +49,7 @@ namespace MuteApp.utils
         private bool _unloading;
         private bool _processingEvent;
         private Tuple<MMDevice, AudioVolumeNotificationData> _volumeNotificationQueue;
+        private readonly object _queueLock = new object();
 
         private AudioDeviceManager()
         {
@@ -73,14 +75,17 @@ namespace MuteApp.utils
             {
                 // While one notification is being handled, later ones overwrite a single slot and
                 // only the newest is kept, so the bursts of notifications that come with a mute
-                // toggle collapse into one.
-                if (_processingEvent)
+                // toggle collapse into one. The flag is checked and set under _queueLock.
+                lock (_queueLock)
                 {
-                    _volumeNotificationQueue = new Tuple<MMDevice, AudioVolumeNotificationData>(device, data);
-                    return;
-                }
+                    if (_processingEvent)
+                    {
+                        _volumeNotificationQueue = new Tuple<MMDevice, AudioVolumeNotificationData>(device, data);
+                        return;
+                    }
 
-                _processingEvent = true;
+                    _processingEvent = true;
+                }
 
                 var task = Task.Run(async () =>
                 {
@@ -89,17 +94,22 @@ namespace MuteApp.utils
                     // The delay lets notifications that arrive during handling collect in the slot
                     // before the loop drains it.
                     await Task.Delay(20);
-                    while (_volumeNotificationQueue != null)
+                    do
                     {
-                        var tempQueue = _volumeNotificationQueue;
-                        _volumeNotificationQueue = null;
+                        while (_volumeNotificationQueue != null)
+                        {
+                            var tempQueue = Interlocked.Exchange(ref _volumeNotificationQueue, null);
 
-                        await Task.Delay(20);
+                            await Task.Delay(20);
 
-                        OnVolumeNotification(tempQueue.Item1, tempQueue.Item2);
-                    }
+                            OnVolumeNotification(tempQueue.Item1, tempQueue.Item2);
+                        }
 
-                    _processingEvent = false;
+                        // Cleared only while the slot is empty, so a notification stored after the
+                        // last check above is handled by this loop rather than lost.
+                        lock (_queueLock)
+                            _processingEvent = _volumeNotificationQueue != null;
+                    } while (_processingEvent);
                 });
 
                 task.ConfigureAwait(false);
@@ -116,6 +126,9 @@ namespace MuteApp.utils
                 RevertDevice(device);
                 _defaultStateDictionary.Remove(device.ID);
             }
+            // Disposing releases the device's native volume callback, so reconnecting the device
+            // does not add another one.
+            device.Dispose();
         }
 
         public void SetWatchedDevice(string deviceId)
