@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using HidSharp;
 using LuxaforSharp;
 using Device = LuxaforSharp.Device;
-using UsageTest.lux;
+using MuteApp.lux;
 using UsbHid;
 using UsbHid.USB.Classes;
 using Xunit;

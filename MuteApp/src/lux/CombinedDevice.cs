@@ -1,7 +1,7 @@
 using LuxaforSharp;
 using UsbHid;
 
-namespace UsageTest.lux
+namespace MuteApp.lux
 {
     public enum Types
     {

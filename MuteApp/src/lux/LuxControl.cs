@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Windows.Media;
 using LuxaforSharp;
 using MuteApp.utils;
-using UsageTest.lux;
 using UsbHid;
 using UsbHid.USB.Classes;
 using Color = System.Windows.Media.Color;
