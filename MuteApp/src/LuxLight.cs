@@ -128,12 +128,12 @@ namespace MuteApp
         {
             // Opaque black without touching LastColor, so LightToDevice can bring back the
             // previous color.
-            LuxControl.Instance.SetColor(LedTarget.All, Color.FromArgb((byte)255, (byte)0, (byte)0, (byte)0));
+            LuxControl.Instance.SetColor(LedTarget.All, Color.FromArgb(255, 0, 0, 0));
         }
 
         public static async Task SwitchOffTemporaryAsync()
         {
-            await LuxControl.Instance.SetColorTask(LedTarget.All, Color.FromArgb((byte)255, (byte)0, (byte)0, (byte)0));
+            await LuxControl.Instance.SetColorTask(LedTarget.All, Color.FromArgb(255, 0, 0, 0));
         }
 
         public static void RestoreSolidColorToDevice()

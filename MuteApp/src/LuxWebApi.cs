@@ -182,7 +182,7 @@ namespace MuteApp
                             // This parse only checks the reply: the id is stored only if it reads
                             // as hexadecimal and fits in 64 bits. For example, "1A2F" is 6703.
                             // Anything else throws and leaves the stored id unchanged.
-                            var num = Convert.ToInt64(id, 16);
+                            Convert.ToInt64(id, 16);
                             LuxSettings.LuxaforId = id;
                         }
                         catch

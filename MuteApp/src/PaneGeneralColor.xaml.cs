@@ -45,16 +45,16 @@ namespace MuteApp
                 // Both flags are raised so the custom-colour and light-set events caused by this
                 // write do not feed back into the slider and the selection. The saved states are
                 // put back in finally even if the write throws.
-                var oldLightState = FlagSetter.Start(ref this.ignoreExternalCustomColorChanges);
-                var oldLightState2 = FlagSetter.Start(ref this.ignoreExternalLightChanges);
+                var oldCustomColorState = FlagSetter.Start(ref this.ignoreExternalCustomColorChanges);
+                var oldLightState = FlagSetter.Start(ref this.ignoreExternalLightChanges);
                 try
                 {
                     LuxCustomColorMediator.SetCustomColor(lightToUse, true);
                 }
                 finally
                 {
-                    FlagSetter.End(ref this.ignoreExternalCustomColorChanges, oldLightState);
-                    FlagSetter.End(ref this.ignoreExternalLightChanges, oldLightState2);
+                    FlagSetter.End(ref this.ignoreExternalCustomColorChanges, oldCustomColorState);
+                    FlagSetter.End(ref this.ignoreExternalLightChanges, oldLightState);
                 }
             }
 

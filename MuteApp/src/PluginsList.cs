@@ -68,7 +68,7 @@ namespace MuteApp
                 }
                 else
                 {
-                    plugin.LightChanged -= OnPluginLightChanged;;
+                    plugin.LightChanged -= OnPluginLightChanged;
                     plugin.PatternPlayed -= OnPluginPatternPlayed;
                     plugin.SpecialCommandExecuted -= OnPluginSpecialCommand;
                     plugin.SettingsChanged -= OnPluginSettingsChanged;

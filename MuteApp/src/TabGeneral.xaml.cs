@@ -61,10 +61,10 @@ namespace MuteApp
             // first stops the next tick from sending it again.
             if (sliderDelayedBrightness.HasValue)
             {
-                var lightToUse = sliderDelayedBrightness.GetValueOrDefault();
+                var brightness = sliderDelayedBrightness.GetValueOrDefault();
                 sliderDelayedBrightness = null;
 
-                LuxLight.Brightness = lightToUse;
+                LuxLight.Brightness = brightness;
                 LuxLight.LightToDevice();
             }
 
